@@ -55,7 +55,7 @@ internal sealed class DeviceRepository
                 hostname:     reader.GetString(1),
                 serialNumber: reader.IsDBNull(2) ? "N/A" : reader.GetString(2),
                 machineGuid:  reader.IsDBNull(3) ? "N/A" : reader.GetString(3),
-                createdAtUtc: reader.GetString(4),
+                lastSeenUtc:  reader.GetString(4),
                 displayName:  reader.IsDBNull(5) ? string.Empty : reader.GetString(5),
                 location:     reader.IsDBNull(6) ? string.Empty : reader.GetString(6),
                 deviceType:   reader.GetString(7),

@@ -773,6 +773,20 @@ VALUES (
         }
     }
 
+    private void TryCleanupTempFiles()
+    {
+        try
+        {
+            foreach (var filePath in Directory.EnumerateFiles(_tempDir, "*.download"))
+            {
+                TryDelete(filePath);
+            }
+        }
+        catch
+        {
+        }
+    }
+
     /// <summary>
     /// Decides whether a download can be skipped. It never skips when the table was empty at the
     /// start, when no remote metadata was found, or when the feed has no cache entry.

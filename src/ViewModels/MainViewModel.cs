@@ -1669,7 +1669,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
             return;
         }
 
-        var rows = _softwareCveMatchRepository.GetCvesForCpe(SelectedSoftwareCveMatch.Cpe23Uri, SelectedSoftwareCveMatch.SoftwareVersion, limit: 0);
+        var rows = _softwareCveMatchRepository.GetCvesForCpe(SelectedSoftwareCveMatch.Cpe23Uri, SelectedSoftwareCveMatch.SoftwareVersion, maxRows: 0);
         foreach (var row in rows)
         {
             SelectedSoftwareCveRows.Add(row);

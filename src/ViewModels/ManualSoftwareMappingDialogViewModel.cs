@@ -160,7 +160,7 @@ internal sealed class ManualSoftwareMappingDialogViewModel : INotifyPropertyChan
             selected.Vendor,
             selected.Product,
             includeVersion ? selected.Version : string.Empty,
-            allowProductOnly: false);
+            applyToAllVersions: false);
 
         MappingSaved = true;
         HasManualMapping = true;
@@ -193,8 +193,8 @@ internal sealed class ManualSoftwareMappingDialogViewModel : INotifyPropertyChan
             Publisher,
             selected.Vendor,
             selected.Product,
-            targetVersion: string.Empty,
-            allowProductOnly: true);
+            cpeVersion: string.Empty,
+            applyToAllVersions: true);
 
         MappingSaved = true;
         HasManualMapping = true;
