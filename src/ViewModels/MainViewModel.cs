@@ -924,6 +924,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
             device = new DeviceEntry(deviceId, row.Hostname, row.SerialNumber, row.MachineGuid, row.CollectedAtUtc, "", "", "", "", "", "");
             _deviceLookup[key] = device;
             Devices.Insert(0, device);
+            _exportToExcelCommand.RaiseCanExecuteChanged();
         }
         else
         {
