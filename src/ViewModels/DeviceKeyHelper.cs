@@ -7,5 +7,11 @@ namespace AssetCollector.ViewModels;
 internal static class DeviceKeyHelper
 {
     public static string Build(string hostname, string serialNumber, string machineGuid) =>
-        string.Join("|", hostname, serialNumber, machineGuid);
+        string.Join("|", hostname, KeyPart(serialNumber), KeyPart(machineGuid));
+
+    /// <summary>
+    /// A missing identifier reads back as "N/A" from the device list but as an empty string from
+    /// the collection history; both stand for the same device.
+    /// </summary>
+    private static string KeyPart(string value) => string.IsNullOrWhiteSpace(value) ? "N/A" : value;
 }
