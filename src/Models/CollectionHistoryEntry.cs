@@ -23,4 +23,9 @@ internal sealed class CollectionHistoryEntry
     public string ToolVersion { get; }
     public int CollectedItemCount { get; }
     public string CollectionId { get; }
+
+    /// <summary>
+    /// Set by the window on the newest collection of the selected device.
+    /// </summary>
+    public bool IsLatest { get; set; }
 }

@@ -47,7 +47,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
     /// snapshot.
     /// </summary>
     private readonly string _toolVersion = typeof(MainViewModel).Assembly.GetName().Version?.ToString() ?? "0.0.0";
-    private readonly List<HistoryRow> _allHistoryRows = new();
+    private readonly List<CollectionHistoryEntry> _allHistoryRows = new();
     private string _deviceFilterText = string.Empty;
     /// <summary>
     /// Must equal an entry of AssetCategoryOptions so that the combo box shows it selected.
@@ -63,8 +63,8 @@ internal sealed class MainViewModel : INotifyPropertyChanged
     };
 
     public ObservableCollection<string> LogLines { get; } = new();
-    public ObservableCollection<HistoryRow> HistoryRows { get; } = new();
-    public ObservableCollection<HistoryRow> SelectedDeviceHistoryRows { get; } = new();
+    public ObservableCollection<CollectionHistoryEntry> HistoryRows { get; } = new();
+    public ObservableCollection<CollectionHistoryEntry> SelectedDeviceHistoryRows { get; } = new();
     public ObservableCollection<AssetRecord> AssetRows { get; } = new();
     public ObservableCollection<SoftwareCveMatchRow> SoftwareCveMatchRows { get; } = new();
     public ObservableCollection<SoftwareCpeUnmatchedRow> SoftwareCpeUnmatchedRows { get; } = new();
@@ -93,7 +93,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
     public ObservableCollection<DeviceEntry> Devices { get; } = new();
     private readonly Dictionary<string, DeviceEntry> _deviceLookup = new(StringComparer.OrdinalIgnoreCase);
     private DeviceEntry? _selectedDevice;
-    private HistoryRow? _selectedCollectionHistory;
+    private CollectionHistoryEntry? _selectedCollectionHistory;
     private SoftwareCveMatchRow? _selectedSoftwareCveMatch;
     private SoftwareCpeUnmatchedRow? _selectedSoftwareCpeUnmatched;
     private bool _isCollectRunning;
@@ -274,7 +274,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         }
     }
 
-    public HistoryRow? SelectedCollectionHistory
+    public CollectionHistoryEntry? SelectedCollectionHistory
     {
         get => _selectedCollectionHistory;
         set
@@ -873,7 +873,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
 
     private void AddHistoryRow(DeviceIdentity identity, string reason, int collectedItemCount, string collectionId)
     {
-        var row = new HistoryRow(
+        var row = new CollectionHistoryEntry(
             DateTime.UtcNow.ToString("O"),
             identity.Hostname,
             identity.SerialNumber,
@@ -906,7 +906,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         }
     }
 
-    private void UpdateDeviceList(HistoryRow row)
+    private void UpdateDeviceList(CollectionHistoryEntry row)
     {
         var key = GetDeviceKey(row);
         // Devices are keyed by hostname, serial and machine GUID through DeviceKeyHelper, compared
@@ -941,7 +941,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         SelectedDevice = device;
     }
 
-    private static string GetDeviceKey(HistoryRow row)
+    private static string GetDeviceKey(CollectionHistoryEntry row)
     {
         return DeviceKeyHelper.Build(row.Hostname, row.SerialNumber, row.MachineGuid);
     }
@@ -979,7 +979,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         var entries = _collectionRepository.GetHistoryEntries();
         foreach (var entry in entries)
         {
-            var row = new HistoryRow(
+            var row = new CollectionHistoryEntry(
                 entry.CollectedAtUtc,
                 entry.Hostname,
                 entry.SerialNumber,
