@@ -51,12 +51,5 @@ public sealed class DatabaseInitializerTests
         Assert.Equal("Old App", Assert.Single(new AssetRepository().GetAssetsForCollection("c1"), a => a.Category == "ソフトウェア").Name);
     }
 
-    private static string Scalar(string sql)
-    {
-        using var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + TestDatabase.Path);
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        return Convert.ToString(command.ExecuteScalar()) ?? string.Empty;
-    }
+    private static string Scalar(string sql) => Convert.ToString(TestDatabase.Scalar(sql)) ?? string.Empty;
 }

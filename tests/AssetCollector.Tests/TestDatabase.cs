@@ -61,13 +61,15 @@ internal static class TestDatabase
         command.ExecuteNonQuery();
     }
 
-    public static long Count(string sql)
+    public static long Count(string sql) => Convert.ToInt64(Scalar(sql));
+
+    public static object? Scalar(string sql)
     {
         using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path }.ToString());
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;
-        return Convert.ToInt64(command.ExecuteScalar());
+        return command.ExecuteScalar();
     }
 
     public static void AddCpe(string vendor, string product, string version)
