@@ -979,16 +979,8 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         var entries = _collectionRepository.GetHistoryEntries();
         foreach (var entry in entries)
         {
-            var row = new CollectionHistoryEntry(
-                entry.CollectedAtUtc,
-                entry.Hostname,
-                entry.SerialNumber,
-                entry.MachineGuid,
-                entry.ToolVersion,
-                entry.CollectedItemCount,
-                entry.CollectionId);
-            _allHistoryRows.Add(row);
-            HistoryRows.Add(row);
+            _allHistoryRows.Add(entry);
+            HistoryRows.Add(entry);
         }
 
         // Needed because the device selected during LoadDevicesFromDatabase had no history rows to
