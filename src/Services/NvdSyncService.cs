@@ -17,8 +17,8 @@ internal sealed class NvdSyncService
 {
     // ASSETCOLLECTOR_NVD_BASE_URL (e.g. http://127.0.0.1:8089) points the feeds at another server.
     private static string FeedBaseUrl => Environment.GetEnvironmentVariable("ASSETCOLLECTOR_NVD_BASE_URL") ?? "https://nvd.nist.gov";
-    private readonly Uri CpeFeed = new(FeedBaseUrl + "/feeds/json/cpe/2.0/nvdcpe-2.0.tar.gz");
-    private readonly string CveFeedFormat = FeedBaseUrl + "/feeds/json/cve/2.0/nvdcve-2.0-{0}.json.gz";
+    private static Uri CpeFeed => new(FeedBaseUrl + "/feeds/json/cpe/2.0/nvdcpe-2.0.tar.gz");
+    private static string CveFeedFormat => FeedBaseUrl + "/feeds/json/cve/2.0/nvdcve-2.0-{0}.json.gz";
     private static readonly TimeSpan DefaultRetryDelay = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan MaxRetryDelay = TimeSpan.FromMinutes(2);
     private const int MaxRetryCount = 5;
