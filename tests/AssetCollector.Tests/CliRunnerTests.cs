@@ -153,24 +153,24 @@ public sealed class CliRunnerTests
     [Fact]
     public void BadArgumentsGiveTwoAndAnUnknownDeviceGivesOne()
     {
-        var badArguments = new[]
+        var badArguments = new (string[] Args, string Message)[]
         {
-            new[] { "no-such-command" },
-            new[] { "show-results", "--bogus" },
-            new[] { "evaluate-all-matches", "--bogus" },
-            new[] { "refresh-matches", "--all", "--device", _olderDeviceId },
-            new[] { "refresh-matches", "--device" },
-            new[] { "show-unmatched", "--all" },
-            new[] { "diagnose-cpe", "--version", "1.0" },
-            new[] { "diagnose-cpe", "--name", "x", "--top", "many" },
-            new[] { "diagnose-product", "--name", "Firefox" },
-            new[] { "diagnose-product", "--vendor", "mozilla" },
+            (new[] { "no-such-command" }, "Unknown command: no-such-command"),
+            (new[] { "show-results", "--bogus" }, "Unknown option: --bogus"),
+            (new[] { "evaluate-all-matches", "--bogus" }, "Unknown option. Use only --skip-refresh."),
+            (new[] { "refresh-matches", "--all", "--device", _olderDeviceId }, "Use either --all or --device <id>, not both."),
+            (new[] { "refresh-matches", "--device" }, "--device requires a value."),
+            (new[] { "show-unmatched", "--all" }, "--all is not supported for show-unmatched. Use a single device."),
+            (new[] { "diagnose-cpe", "--version", "1.0" }, "--name is required."),
+            (new[] { "diagnose-cpe", "--name", "x", "--top", "many" }, "--top requires an integer value."),
+            (new[] { "diagnose-product", "--name", "Firefox" }, "--vendor is required."),
+            (new[] { "diagnose-product", "--vendor", "mozilla" }, "--name is required."),
         };
-        foreach (var args in badArguments)
+        foreach (var (args, message) in badArguments)
         {
             var (code, _, error) = Run(args);
             Assert.True(code == 2, string.Join(' ', args));
-            Assert.NotEmpty(error);
+            Assert.StartsWith(message, error);
         }
 
         foreach (var command in new[] { "refresh-matches", "show-unmatched", "show-results", "analyze-results" })
