@@ -44,10 +44,6 @@ public sealed class WindowJobsTests
         var collector = new AssetSnapshotCollector();
         var identity = collector.CollectDeviceIdentity();
         var snapshot = await collector.CollectAsync();
-        // Without the registry and WMI the collector's own fallbacks give N/A and empty lists.
-        Assert.Equal((Environment.MachineName, "N/A", "N/A"), (identity.Hostname, identity.SerialNumber, identity.MachineGuid));
-        Assert.Empty(snapshot.Software);
-        Assert.Empty(snapshot.WindowsUpdates);
 
         var collections = new CollectionRepository();
         var deviceIds = new List<string>();
@@ -57,14 +53,23 @@ public sealed class WindowJobsTests
             collections.SaveSnapshot(deviceIds[run], "1.2.3", snapshot);
         }
 
+        // What is stored is what the collector returned, on Windows and elsewhere alike; a blank
+        // serial or MachineGuid reads back as N/A.
+        static string Stored(string value) => string.IsNullOrWhiteSpace(value) ? "N/A" : value;
         Assert.Equal(deviceIds[0], deviceIds[1]);
         var device = Assert.Single(_devices.GetDevices());
-        Assert.Equal((identity.Hostname, "N/A", "PC"), (device.Hostname, device.SerialNumber, device.DeviceType));
+        Assert.Equal(
+            (identity.Hostname, Stored(identity.SerialNumber), Stored(identity.MachineGuid), snapshot.Hardware.DeviceType),
+            (device.Hostname, device.SerialNumber, device.MachineGuid, device.DeviceType));
         var history = collections.GetHistoryEntries();
         Assert.Equal(2, history.Count);
-        Assert.All(history, entry => Assert.Equal((identity.Hostname, "1.2.3", 0), (entry.Hostname, entry.ToolVersion, entry.CollectedItemCount)));
+        Assert.All(history, entry => Assert.Equal((identity.Hostname, "1.2.3", snapshot.Software.Count), (entry.Hostname, entry.ToolVersion, entry.CollectedItemCount)));
+        var hardware = snapshot.Hardware;
         var assets = new AssetRepository().GetAssetsForCollection(history[0].CollectionId);
-        Assert.Equal(new[] { "CPU=N/A", "RAM=N/A", "Disk=N/A", "OS Version=N/A" }, assets.Select(a => $"{a.Name}={a.Value}"));
+        Assert.Equal(
+            new[] { ("CPU", hardware.Cpu), ("RAM", hardware.Ram), ("Disk", hardware.Disk), ("OS Version", hardware.OsVersion) }
+                .Where(row => !string.IsNullOrWhiteSpace(row.Item2)),
+            assets.Where(a => a.Category == "ハードウェア").Select(a => (a.Name, a.Value)));
     }
 
     [Fact]
