@@ -16,6 +16,12 @@ public sealed class WindowJobsTests
         "SoftwareCpeMatches", "SoftwareCpeUnmatchedReasons", "SoftwareCpeMatchRuns"
     };
 
+    /// <summary>
+    /// The dictionary knows northwind:notes, but not in this version: the refresh ends in
+    /// SIMPLE_MATCH_NOT_FOUND and saves the vendor and product as an automatic mapping.
+    /// </summary>
+    private static readonly (string Name, string Version, string Publisher) NorthwindNotes = ("Northwind Notes", "9.9", "Northwind Traders");
+
     private readonly DeviceRepository _devices = new();
     private readonly SoftwareCveMatchRepository _matches = new();
 
@@ -36,6 +42,12 @@ public sealed class WindowJobsTests
         TestDatabase.AddCve("CVE-2024-0001", "cpe:2.3:a:7-zip:7-zip:*:*:*:*:*:*:*:*", "HIGH", 7.8, endExcluding: "24.00");
         _matches.RefreshMatchesForDevice(deviceId);
         return deviceId;
+    }
+
+    private static void AddNorthwindCpes()
+    {
+        TestDatabase.AddCpe("northwind", "notes", "7.0.1");
+        TestDatabase.AddCpe("northwind", "notes", "7.2.0");
     }
 
     [Fact]
@@ -93,15 +105,14 @@ public sealed class WindowJobsTests
     [Fact]
     public void AssetsOfACollectionListSoftwareHardwareAndUpdatesWithTheirCpeColumns()
     {
-        TestDatabase.AddDevice("PC-01", "SN-01", "GUID-01",
-            ("Zeta Viewer", "2.0", "Zeta Soft"), ("Acme Widget", "1.0", "Acme Corp"), ("Beta Tool", "3.0", "Beta Inc"), ("Gamma App", "", "Gamma Ltd"));
+        var deviceId = TestDatabase.AddDevice("PC-01", "SN-01", "GUID-01",
+            ("Zeta Viewer", "2.0", "Zeta Soft"), ("Acme Widget", "1.0", "Acme Corp"), ("Beta Tool", "3.0", "Beta Inc"), NorthwindNotes);
         TestDatabase.AddCpe("acme", "widget", "1.0");
+        AddNorthwindCpes();
         _matches.SaveManualSoftwareMapping("Acme Widget", "1.0", "Acme Corp", "acme", "widget", "1.0", false);
         _matches.SaveManualSoftwareMapping("Beta Tool", "3.0", "Beta Inc", "beta", "tool", "", true);
-        TestDatabase.Execute(
-            "INSERT INTO SoftwareAutoVendorProductMappings (SoftwareName, SoftwareVersion, Publisher, CpeVendor, CpeProduct, UpdatedAtUtc) VALUES (@name, '', @publisher, 'gamma', 'app', @now);",
-            ("@name", "Gamma App"), ("@publisher", "Gamma Ltd"), ("@now", DateTime.UtcNow.ToString("O")));
         new PublisherMappingRepository().SaveMapping("Zeta Soft", "zeta");
+        _matches.RefreshMatchesForDevice(deviceId);
 
         var collection = Assert.Single(new CollectionRepository().GetHistoryEntries());
         Assert.Equal(4, collection.CollectedItemCount);
@@ -109,7 +120,7 @@ public sealed class WindowJobsTests
         Assert.Equal(
             new[]
             {
-                "ソフトウェア|Acme Widget|1.0|Acme Corp", "ソフトウェア|Beta Tool|3.0|Beta Inc", "ソフトウェア|Gamma App||Gamma Ltd",
+                "ソフトウェア|Acme Widget|1.0|Acme Corp", "ソフトウェア|Beta Tool|3.0|Beta Inc", "ソフトウェア|Northwind Notes|9.9|Northwind Traders",
                 "ソフトウェア|Zeta Viewer|2.0|Zeta Soft", "ハードウェア|CPU|Test CPU|", "ハードウェア|RAM|16 GB|", "ハードウェア|Disk|512 GB|",
                 "ハードウェア|OS Version|Windows 11|", "Windows Update|KB5000001|2026-01-01|"
             },
@@ -117,14 +128,14 @@ public sealed class WindowJobsTests
 
         // Each software row gets its CPE columns from the source RefreshAssetsForSelectedCollection
         // asks in turn: a manual CPE, a manual vendor/product, an automatic one, the publisher.
-        var (acme, beta, gamma, zeta) = (assets[0], assets[1], assets[2], assets[3]);
+        var (acme, beta, northwind, zeta) = (assets[0], assets[1], assets[2], assets[3]);
         Assert.Equal("cpe:2.3:a:acme:widget:1.0:*:*:*:*:*:*:*", _matches.ResolveManualMappedCpe(acme.Name, acme.Version, acme.Publisher));
         Assert.Equal("", _matches.ResolveManualMappedCpe(beta.Name, beta.Version, beta.Publisher));
         Assert.True(_matches.TryGetManualVendorProduct(beta.Name, beta.Version, beta.Publisher, out var vendor, out var product, out _));
         Assert.Equal(("beta", "tool"), (vendor, product));
-        Assert.False(_matches.TryGetManualVendorProduct(gamma.Name, gamma.Version, gamma.Publisher, out _, out _, out _));
-        Assert.True(_matches.TryGetAutoVendorProduct(gamma.Name, gamma.Version, gamma.Publisher, out vendor, out product));
-        Assert.Equal(("gamma", "app"), (vendor, product));
+        Assert.False(_matches.TryGetManualVendorProduct(northwind.Name, northwind.Version, northwind.Publisher, out _, out _, out _));
+        Assert.True(_matches.TryGetAutoVendorProduct(northwind.Name, northwind.Version, northwind.Publisher, out vendor, out product));
+        Assert.Equal(("northwind", "notes"), (vendor, product));
         Assert.False(_matches.TryGetAutoVendorProduct(zeta.Name, zeta.Version, zeta.Publisher, out _, out _));
         Assert.Equal("zeta", new PublisherMappingRepository().GetMappedVendorForPublisher(zeta.Publisher));
     }
@@ -181,9 +192,8 @@ public sealed class WindowJobsTests
     {
         var deviceId = AddMatchedDevice();
         _matches.SaveManualSoftwareMapping("Notepad", "1.0", "Contoso", "contoso", "notepad", "", true);
-        TestDatabase.Execute(
-            "INSERT INTO SoftwareAutoVendorProductMappings (SoftwareName, SoftwareVersion, Publisher, CpeVendor, CpeProduct, UpdatedAtUtc) VALUES ('Notepad', '1.0', 'Contoso', 'contoso', 'notepad', @now);",
-            ("@now", DateTime.UtcNow.ToString("O")));
+        AddNorthwindCpes();
+        _matches.RefreshMatchesForDevice(TestDatabase.AddDevice("PC-02", "SN-02", "GUID-02", NorthwindNotes));
         new PublisherMappingRepository().DenyMatch("Igor Pavlov", SevenZipCpe);
         long CountRows(string table) => TestDatabase.Count($"SELECT COUNT(*) FROM {table};");
         Assert.All(MatchTables, table => Assert.NotEqual(0, CountRows(table)));
@@ -194,6 +204,6 @@ public sealed class WindowJobsTests
         Assert.All(MatchTables, table => Assert.Equal(0, CountRows(table)));
         Assert.Empty(_matches.GetLatestMatchesForDevice(deviceId));
         // The inventory and the NVD data stay.
-        Assert.Equal((2, 1, 1), (CountRows("Software"), CountRows("CpeDictionary"), CountRows("CveRecords")));
+        Assert.Equal((3, 3, 1), (CountRows("Software"), CountRows("CpeDictionary"), CountRows("CveRecords")));
     }
 }
