@@ -58,7 +58,7 @@ internal sealed class ExcelExportService
             // Each matched software contributes at most MaxCveRowsPerSoftware CVE rows, so a
             // device with 3 matches lists at most 600 detail rows, while the summary counts use
             // CveCount and may be larger.
-            List<(string SoftwareName, CveMatchDetailRow Cve)> cves = matches.SelectMany(m => _cveRepo.GetCvesForCpe(m.Cpe23Uri, m.SoftwareVersion, MaxCveRowsPerSoftware).Select(c => (SoftwareName: m.SoftwareName, Cve: c))).ToList();
+            List<(string SoftwareName, CveMatchDetailRow Cve)> cves = matches.SelectMany(m => _cveRepo.GetCvesForCpe(m.Cpe23Uri, m.SoftwareVersion, MaxCveRowsPerSoftware, m.SoftwareName).Select(c => (SoftwareName: m.SoftwareName, Cve: c))).ToList();
             return new DeviceData(
                 d,
                 _assetRepo.GetLatestHardwareSummaryForDevice(d.DeviceId),

@@ -71,10 +71,12 @@ internal sealed class SoftwareCveMatchRepository
     /// Combines the exact CPE with every version of the same vendor/product, then keeps rows whose
     /// version range or CPE version includes the software version. A CVE is listed only once. A
     /// maxRows of 0 or less removes the SQL limit; the limit is applied before the version filter,
-    /// so fewer rows than maxRows may come back.
+    /// so fewer rows than maxRows may come back. An empty software version is taken from
+    /// softwareName, as the matching run does.
     /// </summary>
-    public IReadOnlyList<CveMatchDetailRow> GetCvesForCpe(string cpe23Uri, string softwareVersion, int maxRows = 300)
+    public IReadOnlyList<CveMatchDetailRow> GetCvesForCpe(string cpe23Uri, string softwareVersion, int maxRows = 300, string softwareName = "")
     {
+        softwareVersion = ExtractSoftwareSignature(new SoftwareEntry(softwareName, softwareVersion, string.Empty)).Version;
         using var connection = new SqliteConnection(_connectionString);
         connection.Open();
 
@@ -1336,7 +1338,9 @@ internal sealed class SoftwareCveMatchRepository
             var evaluation = EvaluateBestCpeWithCache(connection, item, cache);
             if (evaluation.Match is not null)
             {
-                var cveCount = GetCveCount(connection, evaluation.Match.Cpe23Uri, item.Version, cache);
+                // Counted against the version that picked the CPE, which comes from the name when
+                // the version field is empty.
+                var cveCount = GetCveCount(connection, evaluation.Match.Cpe23Uri, ExtractSoftwareSignature(item).Version, cache);
                 matches.Add(new SoftwareMatchResult(
                     item.Name,
                     item.Version,

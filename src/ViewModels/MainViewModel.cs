@@ -1647,7 +1647,8 @@ internal sealed class MainViewModel : INotifyPropertyChanged
                 : _softwareCveMatchRepository.GetCvesForCpe(
                     selectedRow.Cpe23Uri,
                     selectedRow.SoftwareVersion,
-                    200);
+                    200,
+                    selectedRow.SoftwareName);
 
             return new SoftwareMatchDetailViewModel(selectedRow, diagnosis, cves);
         });
@@ -1662,7 +1663,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
             return;
         }
 
-        var rows = _softwareCveMatchRepository.GetCvesForCpe(SelectedSoftwareCveMatch.Cpe23Uri, SelectedSoftwareCveMatch.SoftwareVersion, maxRows: 0);
+        var rows = _softwareCveMatchRepository.GetCvesForCpe(SelectedSoftwareCveMatch.Cpe23Uri, SelectedSoftwareCveMatch.SoftwareVersion, maxRows: 0, softwareName: SelectedSoftwareCveMatch.SoftwareName);
         foreach (var row in rows)
         {
             SelectedSoftwareCveRows.Add(row);

@@ -49,13 +49,27 @@ public sealed class MatchingJobsTests
         var detail = new SoftwareMatchDetailViewModel(
             row,
             _matches.DiagnoseSoftware(row.SoftwareName, row.SoftwareVersion, row.Publisher, 30),
-            _matches.GetCvesForCpe(row.Cpe23Uri, row.SoftwareVersion, 200));
+            _matches.GetCvesForCpe(row.Cpe23Uri, row.SoftwareVersion, 200, row.SoftwareName));
 
         Assert.Equal("MATCHED", detail.MatchSummary);
         Assert.Equal(Cpe("7-zip", "7-zip", "23.01"), detail.MatchedCpe23Uri);
         Assert.Equal(("CPE_MATCHED_WITH_CVE", "Exact", 3), (detail.MatchStatus, detail.VersionMatch, detail.CveCount));
         Assert.Equal(new[] { "CVE-2026-0003", "CVE-2026-0001", "CVE-2026-0006" }, detail.CveRows.Select(c => c.CveId));
         Assert.Equal(("CRITICAL", 9.8), (detail.CveRows[0].Severity, detail.CveRows[0].Score));
+    }
+
+    [Fact]
+    public void SoftwareWithItsVersionOnlyInTheNameCountsAndListsTheCvesOfThatVersion()
+    {
+        TestDatabase.AddCpe("zeta", "widget_pro", "2.0");
+        TestDatabase.AddCve("CVE-2026-0011", Cpe("zeta", "widget_pro", "*"), "HIGH", 7.5, startIncluding: "1.0", endExcluding: "3.0");
+        TestDatabase.AddCve("CVE-2026-0012", Cpe("zeta", "widget_pro", "*"), "HIGH", 7.5, startIncluding: "3.0");
+        var deviceId = TestDatabase.AddDevice("PC-01", "SN-01", "GUID-01", ("Widget Pro 2.0", "", "Zeta"));
+
+        var row = Assert.Single(_matches.RefreshMatchesForDevice(deviceId));
+
+        Assert.Equal((Cpe("zeta", "widget_pro", "2.0"), 1), (row.Cpe23Uri, row.CveCount));
+        Assert.Equal("CVE-2026-0011", Assert.Single(_matches.GetCvesForCpe(row.Cpe23Uri, row.SoftwareVersion, 200, row.SoftwareName)).CveId);
     }
 
     [Fact]
