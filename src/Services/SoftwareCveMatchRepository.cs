@@ -481,12 +481,18 @@ internal sealed class SoftwareCveMatchRepository
             softwareName ?? string.Empty,
             softwareVersion ?? string.Empty,
             publisher ?? string.Empty);
-        // The lookup result is discarded; only the mappings load matters here.
+        // The candidates come from the same source the evaluation below uses: a range-only manual
+        // mapping, then a known publisher vendor, then the generic query.
         var signature = ExtractSoftwareSignature(software);
         var publisherVendorMappings = LoadPublisherVendorMappings(connection);
-        _ = TryGetKnownCpeVendor(software.Publisher, publisherVendorMappings);
+        var knownCpeVendor = TryGetKnownCpeVendor(software.Publisher, publisherVendorMappings);
+        var manualMapping = FindEffectiveManualMapping(LoadManualSoftwareMappings(connection), software);
 
-        var candidates = QueryCandidates(connection, signature, software.Name, software.Publisher);
+        var candidates = manualMapping is not null && string.IsNullOrWhiteSpace(manualMapping.CpeVersion)
+            ? QueryCandidatesForFixedVendorProduct(connection, manualMapping, null)
+            : knownCpeVendor is not null
+                ? QueryCandidatesForKnownVendor(connection, knownCpeVendor, signature, software.Name, null)
+                : QueryCandidates(connection, signature, software.Name, software.Publisher);
         var evaluation = EvaluateBestCpe(connection, software);
         var diagnostics = new List<SoftwareCpeDiagnosisCandidate>();
         foreach (var candidate in candidates)
