@@ -1545,11 +1545,22 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         var version = ManualVersionFilter;
 
         ManualCpeCandidatesStatusText = "CPE候補を検索中...";
-        var rows = await Task.Run(() => _softwareCveMatchRepository.SearchCpeDictionaryCandidates(
-            vendor,
-            product,
-            version,
-            300));
+        IReadOnlyList<CpeDictionaryCandidateRow> rows;
+        try
+        {
+            rows = await Task.Run(() => _softwareCveMatchRepository.SearchCpeDictionaryCandidates(
+                vendor,
+                product,
+                version,
+                300));
+        }
+        catch (Exception ex)
+        {
+            // A failed search ends here with its error in the status text, so no caller, the
+            // async void debounce included, receives the exception.
+            ManualCpeCandidatesStatusText = $"CPE候補の検索に失敗しました: {ex.Message}";
+            return;
+        }
 
         // A newer search started while this one was running, so these results are stale and are
         // dropped without touching the list or the status text.

@@ -43,8 +43,7 @@ internal sealed class ManualSoftwareMappingDialogViewModel : INotifyPropertyChan
         _productFilter = initialProduct ?? string.Empty;
         _versionFilter = initialVersion ?? string.Empty;
 
-        // The search runs fire-and-forget; an exception thrown inside SearchAsync is not observed
-        // by the command.
+        // The search runs fire-and-forget; SearchAsync reports a failed search in StatusText.
         _searchCommand = new RelayCommand(() => _ = SearchAsync());
 
         // Read once at construction; later changes are tracked by the assign and delete methods,
@@ -120,11 +119,20 @@ internal sealed class ManualSoftwareMappingDialogViewModel : INotifyPropertyChan
     {
         StatusText = "CPE候補を検索中...";
 
-        var rows = await Task.Run(() => _softwareCveMatchRepository.SearchCpeDictionaryCandidates(
-            VendorFilter,
-            ProductFilter,
-            VersionFilter,
-            300));
+        IReadOnlyList<CpeDictionaryCandidateRow> rows;
+        try
+        {
+            rows = await Task.Run(() => _softwareCveMatchRepository.SearchCpeDictionaryCandidates(
+                VendorFilter,
+                ProductFilter,
+                VersionFilter,
+                300));
+        }
+        catch (Exception ex)
+        {
+            StatusText = $"候補の検索に失敗しました: {ex.Message}";
+            return;
+        }
 
         Candidates.Clear();
         foreach (var row in rows)
