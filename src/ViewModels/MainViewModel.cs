@@ -1180,7 +1180,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
                 {
                     var device = devices[i];
                     var deviceSoftwareCount = _softwareCveMatchRepository.CountLatestSoftwareForDevice(device.DeviceId);
-                    var perDeviceProgress = new Progress<SoftwareMatchProgress>(item =>
+                    var perDeviceProgress = new InlineProgress<SoftwareMatchProgress>(item =>
                     {
                         // Progress is reported across all devices. Example: devices with 120 and
                         // 80 items give a total of 200. At item 40 of the second device the report
@@ -1918,5 +1918,19 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         {
             OnPropertyChanged(propertyName);
         }
+    }
+
+    /// <summary>
+    /// Runs the handler on the reporting thread. The per-device reporters use it inside the
+    /// worker, so each report reads the processed count of its own moment and is posted to the
+    /// window before the run completes.
+    /// </summary>
+    private sealed class InlineProgress<T> : IProgress<T>
+    {
+        private readonly Action<T> _handler;
+
+        public InlineProgress(Action<T> handler) => _handler = handler;
+
+        public void Report(T value) => _handler(value);
     }
 }
