@@ -65,6 +65,7 @@ internal sealed class PublisherMappingRepository
             List<(string Name, string Version)> top3 = swEntries
                 .OrderByDescending(s => ParseVersionSafe(s.Version))
                 .ThenBy(s => s.Name, StringComparer.OrdinalIgnoreCase)
+                .Take(3)
                 .ToList();
 
             string topSw = string.Join(", ", top3.Select(s => string.IsNullOrEmpty(s.Version) ? s.Name : s.Name + " " + s.Version));
@@ -398,7 +399,7 @@ internal sealed class PublisherMappingRepository
         command.CommandText = """
             SELECT DISTINCT IFNULL(Name, ''), IFNULL(Version, '')
             FROM Software
-            WHERE TRIM(Publisher) = @publisher;
+            WHERE TRIM(Publisher) = @publisher COLLATE NOCASE;
             """;
         command.Parameters.AddWithValue("@publisher", publisher);
         var entries = new List<(string Name, string Version)>();
