@@ -63,38 +63,46 @@ internal sealed class AssetSnapshotCollector
 
             foreach (var subKeyName in uninstallKey.GetSubKeyNames())
             {
-                using var subKey = uninstallKey.OpenSubKey(subKeyName);
-                if (subKey is null)
+                try
                 {
-                    continue;
-                }
+                    using var subKey = uninstallKey.OpenSubKey(subKeyName);
+                    if (subKey is null)
+                    {
+                        continue;
+                    }
 
-                var name = (subKey.GetValue("DisplayName") as string)?.Trim();
-                if (string.IsNullOrWhiteSpace(name))
+                    var name = (subKey.GetValue("DisplayName") as string)?.Trim();
+                    if (string.IsNullOrWhiteSpace(name))
+                    {
+                        continue;
+                    }
+
+                    var version = ResolveSoftwareVersion(subKey, name, subKeyName);
+
+                    var vendor = (subKey.GetValue("Publisher") as string ?? string.Empty).Trim();
+                    var installLocation = (subKey.GetValue("InstallLocation") as string ?? string.Empty).Trim();
+                    // Entries that point at an install folder that no longer exists are treated as
+                    // leftovers of removed programs and skipped.
+                    if (!string.IsNullOrWhiteSpace(installLocation) && !Directory.Exists(installLocation))
+                    {
+                        continue;
+                    }
+
+                    // The key is compared ignoring case, so entries that differ only by case in name,
+                    // version or publisher collapse into one.
+                    var compositeKey = $"{name}|{version}|{vendor}";
+                    if (target.ContainsKey(compositeKey))
+                    {
+                        continue;
+                    }
+
+                    target[compositeKey] = new CollectedSoftware(name, version, vendor);
+                }
+                catch
                 {
-                    continue;
+                    // An entry that cannot be opened or read is skipped, and the rest of the
+                    // hive is still read.
                 }
-
-                var version = ResolveSoftwareVersion(subKey, name, subKeyName);
-
-                var vendor = (subKey.GetValue("Publisher") as string ?? string.Empty).Trim();
-                var installLocation = (subKey.GetValue("InstallLocation") as string ?? string.Empty).Trim();
-                // Entries that point at an install folder that no longer exists are treated as
-                // leftovers of removed programs and skipped.
-                if (!string.IsNullOrWhiteSpace(installLocation) && !Directory.Exists(installLocation))
-                {
-                    continue;
-                }
-
-                // The key is compared ignoring case, so entries that differ only by case in name,
-                // version or publisher collapse into one.
-                var compositeKey = $"{name}|{version}|{vendor}";
-                if (target.ContainsKey(compositeKey))
-                {
-                    continue;
-                }
-
-                target[compositeKey] = new CollectedSoftware(name, version, vendor);
             }
         }
         catch

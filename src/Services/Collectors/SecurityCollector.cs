@@ -173,7 +173,9 @@ internal sealed class SecurityCollector
         var members = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            const string query = "SELECT * FROM Win32_Group WHERE Name = 'Administrators' AND LocalAccount = TRUE";
+            // The built-in administrators group is found by its well-known SID, because its name
+            // is localized.
+            const string query = "SELECT * FROM Win32_Group WHERE SID = 'S-1-5-32-544' AND LocalAccount = TRUE";
             using var groupSearcher = new ManagementObjectSearcher(query);
             foreach (ManagementObject group in groupSearcher.Get())
             {
