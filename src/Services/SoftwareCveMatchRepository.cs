@@ -80,7 +80,6 @@ internal sealed class SoftwareCveMatchRepository
         using var connection = new SqliteConnection(_connectionString);
         connection.Open();
 
-        var exactPattern = cpe23Uri;
         var familyPattern = BuildCpeFamilyPattern(cpe23Uri);
         var rows = new List<CveMatchDetailRow>();
 
@@ -123,7 +122,7 @@ internal sealed class SoftwareCveMatchRepository
               AND m.Vulnerable = 1
             ORDER BY Score DESC, c.PublishedUtc DESC;
             """;
-        command.Parameters.AddWithValue("@exactPattern", exactPattern);
+        command.Parameters.AddWithValue("@exactPattern", cpe23Uri);
         command.Parameters.AddWithValue("@familyPattern", familyPattern);
         if (maxRows > 0)
         {
@@ -1380,7 +1379,6 @@ internal sealed class SoftwareCveMatchRepository
                     evaluation.TopCandidateScore));
             }
 
-            // An empty inventory reports 100 percent rather than dividing by zero.
             var percent = total == 0 ? 100 : (int)Math.Clamp((processed * 100d) / total, 0, 100);
             progress?.Report(new SoftwareMatchProgress(processed, total, percent, $"Matching {processed}/{total}"));
         }
@@ -1857,22 +1855,22 @@ internal sealed class SoftwareCveMatchRepository
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
-                var p = reader.GetString(0);
+                var product = reader.GetString(0);
                 var titleStr = reader.GetString(1);
-                if (productNorms.ContainsKey(p))
+                if (productNorms.ContainsKey(product))
                 {
-                    if (!string.IsNullOrWhiteSpace(titleStr) && string.IsNullOrWhiteSpace(productNorms[p].normalizedTitle))
+                    if (!string.IsNullOrWhiteSpace(titleStr) && string.IsNullOrWhiteSpace(productNorms[product].normalizedTitle))
                     {
-                        var normTitle2 = NormalizeForLongestSubstringMatch(titleStr, stripCompanySuffix: false);
-                        productNorms[p] = (productNorms[p].longestMatch, normTitle2);
+                        var normalizedTitle = NormalizeForLongestSubstringMatch(titleStr, stripCompanySuffix: false);
+                        productNorms[product] = (productNorms[product].longestMatch, normalizedTitle);
                     }
                     continue;
                 }
-                var n = NormalizeForLongestSubstringMatch(p, stripCompanySuffix: false);
+                var normalizedProduct = NormalizeForLongestSubstringMatch(product, stripCompanySuffix: false);
                 var normTitle = string.IsNullOrWhiteSpace(titleStr)
                     ? string.Empty
                     : NormalizeForLongestSubstringMatch(titleStr, stripCompanySuffix: false);
-                productNorms[p] = (n, normTitle);
+                productNorms[product] = (normalizedProduct, normTitle);
             }
         }
 
@@ -1909,10 +1907,10 @@ internal sealed class SoftwareCveMatchRepository
 
         rankings.Sort((a, b) =>
         {
-            var s = b.Score.CompareTo(a.Score);
-            if (s != 0) return s;
-            var c = b.MatchedChars.CompareTo(a.MatchedChars);
-            if (c != 0) return c;
+            var scoreCmp = b.Score.CompareTo(a.Score);
+            if (scoreCmp != 0) return scoreCmp;
+            var matchedCharsCmp = b.MatchedChars.CompareTo(a.MatchedChars);
+            if (matchedCharsCmp != 0) return matchedCharsCmp;
             return a.Product.Length.CompareTo(b.Product.Length);
         });
 
@@ -2115,10 +2113,10 @@ internal sealed class SoftwareCveMatchRepository
                 using var reader = command.ExecuteReader();
                 while (reader.Read())
                 {
-                    var p = reader.GetString(0);
-                    if (productNorms.ContainsKey(p)) continue;
-                    var normalizedProduct = NormalizeForLongestSubstringMatch(p, stripCompanySuffix: false);
-                    productNorms[p] = normalizedProduct;
+                    var product = reader.GetString(0);
+                    if (productNorms.ContainsKey(product)) continue;
+                    var normalizedProduct = NormalizeForLongestSubstringMatch(product, stripCompanySuffix: false);
+                    productNorms[product] = normalizedProduct;
                 }
             }
         }
@@ -2341,8 +2339,7 @@ internal sealed class SoftwareCveMatchRepository
 
     private static string NormalizePublisherKeyForMapping(string publisher)
     {
-        var extracted = ExtractVendorFromPublisher(publisher ?? string.Empty);
-        return NormalizeToken(extracted);
+        return NormalizeToken(ExtractVendorFromPublisher(publisher ?? string.Empty));
     }
 
     /// <summary>
@@ -2446,9 +2443,8 @@ internal sealed class SoftwareCveMatchRepository
     }
 
     /// <summary>
-    /// Sentinels rank entries with no usable version behind any real distance: a missing software
-    /// version gives 500000, unparseable parts give 900000, and a wildcard CPE version gives
-    /// 1000000. Higher parts weigh more. For 2.1 against 2.3, the weight is (2-1)*1000, so the
+    /// Sentinels: a missing software version gives 500000, unparseable parts give 900000, and a
+    /// wildcard CPE version gives 1000000. Higher parts weigh more. For 2.1 against 2.3, the weight is (2-1)*1000, so the
     /// distance is 2*1000 = 2000.
     /// </summary>
     private static int ComputeVersionDistance(string softwareVersion, string cpeVersion)
@@ -2470,19 +2466,19 @@ internal sealed class SoftwareCveMatchRepository
         }
 
         // Otherwise calculate a weighted distance between the version parts.
-        var a = ParseVersionParts(softwareVersion);
-        var b = ParseVersionParts(cpeVersion);
-        if (a.Count == 0 || b.Count == 0)
+        var softwareParts = ParseVersionParts(softwareVersion);
+        var cpeParts = ParseVersionParts(cpeVersion);
+        if (softwareParts.Count == 0 || cpeParts.Count == 0)
         {
             return 900000;
         }
 
-        var maxLength = Math.Max(a.Count, b.Count);
+        var maxLength = Math.Max(softwareParts.Count, cpeParts.Count);
         var distance = 0;
         for (var i = 0; i < maxLength; i++)
         {
-            var left = i < a.Count ? a[i] : 0;
-            var right = i < b.Count ? b[i] : 0;
+            var left = i < softwareParts.Count ? softwareParts[i] : 0;
+            var right = i < cpeParts.Count ? cpeParts[i] : 0;
             var delta = Math.Abs(left - right);
             
             // Earlier version parts get higher weights.
@@ -2509,26 +2505,26 @@ internal sealed class SoftwareCveMatchRepository
             return false;
         }
 
-        var sv = ParseVersionParts(softwareVersion);
-        var cv = ParseVersionParts(cpeVersion);
-        if (sv.Count == 0 || cv.Count == 0)
+        var softwareParts = ParseVersionParts(softwareVersion);
+        var cpeParts = ParseVersionParts(cpeVersion);
+        if (softwareParts.Count == 0 || cpeParts.Count == 0)
         {
             return true;
         }
 
-        if (sv.Count >= 4 && cv.Count == 3)
+        if (softwareParts.Count >= 4 && cpeParts.Count == 3)
         {
             return false;
         }
 
         // Example: software 12.1.4.1000181 vs cpe 12.1 => reject (insufficient detail).
-        if (sv.Count >= 4 && cv.Count == 2 && cv[1] != 0)
+        if (softwareParts.Count >= 4 && cpeParts.Count == 2 && cpeParts[1] != 0)
         {
             return false;
         }
 
         // Example: software 12.0 vs cpe 12.0.4.1000181 => reject
-        if (cv.Count >= 4 && sv.Count <= 2)
+        if (cpeParts.Count >= 4 && softwareParts.Count <= 2)
         {
             return false;
         }
@@ -2729,9 +2725,9 @@ internal sealed class SoftwareCveMatchRepository
             header.ExecuteNonQuery();
         }
 
-        using var item = connection.CreateCommand();
-        item.Transaction = tx;
-        item.CommandText =
+        using var matchCommand = connection.CreateCommand();
+        matchCommand.Transaction = tx;
+        matchCommand.CommandText =
             """
             INSERT INTO SoftwareCpeMatches (
               RunId, SoftwareName, SoftwareVersion, Publisher, Cpe23Uri, CveCount, MatchScore
@@ -2741,13 +2737,13 @@ internal sealed class SoftwareCveMatchRepository
             );
             """;
 
-        var pRunId = item.Parameters.Add("@runId", SqliteType.Text);
-        var pName = item.Parameters.Add("@softwareName", SqliteType.Text);
-        var pVersion = item.Parameters.Add("@softwareVersion", SqliteType.Text);
-        var pPublisher = item.Parameters.Add("@publisher", SqliteType.Text);
-        var pCpe = item.Parameters.Add("@cpe23Uri", SqliteType.Text);
-        var pCount = item.Parameters.Add("@cveCount", SqliteType.Integer);
-        var pMatchScore = item.Parameters.Add("@matchScore", SqliteType.Integer);
+        var pRunId = matchCommand.Parameters.Add("@runId", SqliteType.Text);
+        var pName = matchCommand.Parameters.Add("@softwareName", SqliteType.Text);
+        var pVersion = matchCommand.Parameters.Add("@softwareVersion", SqliteType.Text);
+        var pPublisher = matchCommand.Parameters.Add("@publisher", SqliteType.Text);
+        var pCpe = matchCommand.Parameters.Add("@cpe23Uri", SqliteType.Text);
+        var pCount = matchCommand.Parameters.Add("@cveCount", SqliteType.Integer);
+        var pMatchScore = matchCommand.Parameters.Add("@matchScore", SqliteType.Integer);
 
         foreach (var row in rows)
         {
@@ -2758,7 +2754,7 @@ internal sealed class SoftwareCveMatchRepository
             pCpe.Value = row.Cpe23Uri;
             pCount.Value = row.CveCount;
             pMatchScore.Value = row.MatchScore;
-            item.ExecuteNonQuery();
+            matchCommand.ExecuteNonQuery();
         }
 
         using var unmatchedCommand = connection.CreateCommand();
@@ -2864,7 +2860,7 @@ internal sealed class SoftwareCveMatchRepository
             
         var productsByVendor = new Dictionary<string, List<CachedProduct>>(StringComparer.OrdinalIgnoreCase);
         var exactCpeByVendorProductVersion = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var cachedProductNorms = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var cachedTitleNorms = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         using var reader = command.ExecuteReader();
         var uniqueVendors = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         while (reader.Read())
@@ -2893,12 +2889,12 @@ internal sealed class SoftwareCveMatchRepository
                 var cacheKey = vendor + "\u001F" + product;
                 // The first non-empty title seen for a vendor/product is the one reused for that
                 // product's later rows.
-                if (!string.IsNullOrWhiteSpace(titleValue) && !cachedProductNorms.ContainsKey(cacheKey))
+                if (!string.IsNullOrWhiteSpace(titleValue) && !cachedTitleNorms.ContainsKey(cacheKey))
                 {
-                    cachedProductNorms[cacheKey] = NormalizeForLongestSubstringMatch(titleValue, stripCompanySuffix: false);
+                    cachedTitleNorms[cacheKey] = NormalizeForLongestSubstringMatch(titleValue, stripCompanySuffix: false);
                 }
 
-                cachedProductNorms.TryGetValue(cacheKey, out var normalizedTitle);
+                cachedTitleNorms.TryGetValue(cacheKey, out var normalizedTitle);
                 productList.Add(new CachedProduct(
                     product,
                     NormalizeToken(product),
@@ -2936,14 +2932,14 @@ internal sealed class SoftwareCveMatchRepository
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
-                var pub = reader.GetString(0).Trim();
+                var publisher = reader.GetString(0).Trim();
                 var vendor = reader.GetString(1);
-                if (!result.TryGetValue(pub, out var set))
+                if (!result.TryGetValue(publisher, out var deniedVendors))
                 {
-                    set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    result[pub] = set;
+                    deniedVendors = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    result[publisher] = deniedVendors;
                 }
-                set.Add(vendor);
+                deniedVendors.Add(vendor);
             }
         }
         catch (SqliteException)
