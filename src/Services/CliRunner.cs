@@ -682,8 +682,8 @@ internal static class CliRunner
             hints.Add("マッチ成功です。Version Match列で Exact/Prefix を確認し、Prefixが多い製品は閾値見直し候補です。");
         }
 
-        // A generic hint is always emitted, so the section is never empty, for example for
-        // unrecognised reason codes.
+        // A generic hint is emitted when no other applies, so the section is never empty, for
+        // example for unrecognised reason codes.
         if (hints.Count == 0)
         {
             hints.Add("候補詳細の NameVendor/Total/VersionRel を見て、抽出署名（Vendor/Product/Version）の精度を調整してください。");

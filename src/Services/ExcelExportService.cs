@@ -269,7 +269,7 @@ internal sealed class ExcelExportService
             ws.Cell(row, 4).Value = cve.Score;
             ws.Cell(row, 5).Value = cve.PublishedUtc;
             ws.Cell(row, 6).Value = SafeStr(cve.NvdUrl);
-            ws.Cell(row, 7).Value = SafeStr(cve.Description);
+            ws.Cell(row, DescriptionColumnIndex).Value = SafeStr(cve.Description);
 
             // Severity is compared case-insensitively; a null or unrecognised severity falls back
             // to the normal alternating row shading.

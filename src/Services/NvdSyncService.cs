@@ -108,8 +108,8 @@ internal sealed class NvdSyncService
             return 0;
         }
 
-        var phasePrefix = $"CPEダウンロード ({fileIndex}/{totalFeedFiles})";
-        var downloadedFile = await DownloadToTempFileAsync(client, CpeFeed, phasePrefix, 0, 20, progress, cancellationToken);
+        var downloadPhase = $"CPEダウンロード ({fileIndex}/{totalFeedFiles})";
+        var downloadedFile = await DownloadToTempFileAsync(client, CpeFeed, downloadPhase, 0, 20, progress, cancellationToken);
         var count = 0;
         var totalHint = 0;
 

@@ -44,7 +44,7 @@ internal sealed class Paths
         DirectoryInfo? dirInfo = new DirectoryInfo(baseDir);
         const int maxIterations = 8;
 
-        // Walks up at most eight levels from the base directory, stopping early at the filesystem
+        // Checks the base directory and at most seven parents, stopping early at the filesystem
         // root where Parent becomes null. The first folder holding the project or solution file
         // becomes the storage root, so data and logs sit beside the sources rather than under the
         // build output.
@@ -58,7 +58,7 @@ internal sealed class Paths
             }
         }
 
-        // When neither file is found within eight levels, storage falls back to the executable's
+        // When neither file is found in those eight folders, storage falls back to the executable's
         // own directory.
         return baseDir;
     }

@@ -126,8 +126,8 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         _currentIdentity = _assetSnapshotCollector.CollectDeviceIdentity();
         _excelExportService = new ExcelExportService(_assetRepository, _softwareCveMatchRepository);
 
-        // Fire-and-forget: each async handler catches its own failures and reports them in the
-        // status and the log.
+        // Fire-and-forget: each async handler catches its own failures and reports them in a
+        // status text.
         _collectCommand = new RelayCommand(() => _ = CollectAsync(), () => CanCollect);
         _updateDatabaseCommand = new RelayCommand(() => _ = UpdateDatabaseAsync(), () => CanUpdateDatabase);
         _cancelDbUpdateCommand = new RelayCommand(CancelDatabaseUpdate, () => CanCancelDatabaseUpdate);
@@ -736,7 +736,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
                 DateTime.UtcNow.ToString("O"));
             var collectionId = _collectionRepository.SaveSnapshot(deviceId, _toolVersion, snapshot);
             // Adds the new run at the top of the history. Through UpdateDeviceList this also
-            // selects the device, which reloads its history, metadata and stored matches.
+            // selects the device; when it was already selected, the calls below reload it.
             AddHistoryRow(identity, "セキュリティスキャン", snapshot.Software.Count, collectionId);
             // Rebuilds the visible history from the full list, so the active filter also applies
             // to the new row.
@@ -937,7 +937,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         }
 
         // Setting the selection here runs all the SelectedDevice side effects for the device that
-        // was just collected.
+        // was just collected, unless it is already the selected one.
         SelectedDevice = device;
     }
 
@@ -1632,10 +1632,10 @@ internal sealed class MainViewModel : INotifyPropertyChanged
             candidate.Product,
             includeVersion ? candidate.Version : string.Empty,
             !includeVersion);
-        var modeText = includeVersion
+        var targetText = includeVersion
             ? $"{candidate.Vendor}/{candidate.Product}/{candidate.Version}"
             : $"{candidate.Vendor}/{candidate.Product}";
-        ManualCpeCandidatesStatusText = $"手動割り当てを保存しました: {unmatched.SoftwareName} -> {modeText}。マッチング更新を実行してください。";
+        ManualCpeCandidatesStatusText = $"手動割り当てを保存しました: {unmatched.SoftwareName} -> {targetText}。マッチング更新を実行してください。";
     }
 
     public async Task<SoftwareMatchDetailViewModel?> BuildSoftwareMatchDetailAsync(SoftwareCveMatchRow? selectedRow)

@@ -79,7 +79,7 @@ internal sealed class AssetSnapshotCollector
 
                     var version = ResolveSoftwareVersion(subKey, name, subKeyName);
 
-                    var vendor = (subKey.GetValue("Publisher") as string ?? string.Empty).Trim();
+                    var publisher = (subKey.GetValue("Publisher") as string ?? string.Empty).Trim();
                     var installLocation = (subKey.GetValue("InstallLocation") as string ?? string.Empty).Trim();
                     // Entries that point at an install folder that no longer exists are treated as
                     // leftovers of removed programs and skipped.
@@ -90,13 +90,13 @@ internal sealed class AssetSnapshotCollector
 
                     // The key is compared ignoring case, so entries that differ only by case in name,
                     // version or publisher collapse into one.
-                    var compositeKey = $"{name}|{version}|{vendor}";
+                    var compositeKey = $"{name}|{version}|{publisher}";
                     if (target.ContainsKey(compositeKey))
                     {
                         continue;
                     }
 
-                    target[compositeKey] = new CollectedSoftware(name, version, vendor);
+                    target[compositeKey] = new CollectedSoftware(name, version, publisher);
                 }
                 catch
                 {

@@ -181,10 +181,10 @@ internal sealed class SecurityCollector
             {
                 using (group)
                 {
-                    const string relation = "Win32_UserAccount";
+                    const string relatedClass = "Win32_UserAccount";
                     // Only related Win32_UserAccount objects are listed, so member groups are not
                     // included.
-                    foreach (ManagementObject account in group.GetRelated(relation))
+                    foreach (ManagementObject account in group.GetRelated(relatedClass))
                     {
                         using (account)
                         {
