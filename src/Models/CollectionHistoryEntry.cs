@@ -25,7 +25,7 @@ internal sealed class CollectionHistoryEntry
     public string CollectionId { get; }
 
     /// <summary>
-    /// Set by the window on the newest collection of the selected device.
+    /// Set by MainViewModel on the newest collection of the selected device.
     /// </summary>
     public bool IsLatest { get; set; }
 }

@@ -2444,8 +2444,8 @@ internal sealed class SoftwareCveMatchRepository
 
     /// <summary>
     /// Sentinels: a missing software version gives 500000, unparseable parts give 900000, and a
-    /// wildcard CPE version gives 1000000. Higher parts weigh more. For 2.1 against 2.3, the weight is (2-1)*1000, so the
-    /// distance is 2*1000 = 2000.
+    /// wildcard CPE version gives 1000000. Higher parts weigh more. For 2.1 against 2.3, the
+    /// weight is (2-1)*1000, so the distance is 2*1000 = 2000.
     /// </summary>
     private static int ComputeVersionDistance(string softwareVersion, string cpeVersion)
     {
